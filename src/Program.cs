@@ -30,7 +30,7 @@ namespace DataRecover
         {
             // Formats the elapsed time as hours:minutes:seconds; the first 8 characters give, for
             // example, "00:03:15".
-            Sys.Message.Post("Time", string.Format("{0:hh:mm:ss}", sw.Elapsed).Substring(0, 8));
+            Sys.Message.Post("Time", string.Format(@"{0:hh\:mm\:ss}", sw.Elapsed).Substring(0, 8));
         }
         private Thread thread;
         public void Init()
@@ -179,7 +179,7 @@ namespace DataRecover
                 Sys.Message.Post("Action", new string[] { "Setup database setting", "Fail", ex.Message, "ERR" });
             }
             storage.Close();
-            Sys.Message.Post("Status", "Completed with time " + string.Format("{0:hh:mm:ss}", sw.Elapsed).Substring(0, 8));
+            Sys.Message.Post("Status", "Completed with time " + string.Format(@"{0:hh\:mm\:ss}", sw.Elapsed).Substring(0, 8));
             Finish();
         }
         private void Finish()
@@ -235,6 +235,7 @@ namespace DataRecover
             thread = null;
             Sys.Message.Post("Status", "User canceled");
             Sys.Message.Post("Action", new string[] { "", "", "          ================= User canceled =================" });
+            Finish();
         }
         #region Upload
         /// <summary>
