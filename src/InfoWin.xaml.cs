@@ -249,6 +249,7 @@ namespace DataRecover
             txtDbName2.Text = App.setting.Data2.Database;
             cboAuthentication2.SelectedIndex = App.setting.Data2.IntegratedSecurity ? 0 : 1;
             txtPath.Text = App.setting.Data2.DbPath;
+            chkNewDb.IsChecked = App.setting.Data2.IsCreateNewDatabase;
             rdodb2.IsChecked = App.setting.Data2.Type == "DB";
             rdoFile2.IsChecked = App.setting.Data2.Type != "DB";
             txtFile2.Text = App.setting.Data2.FileName;
