@@ -95,8 +95,8 @@ namespace DataRecover
         }
         /// <summary>
         /// filter is pasted into the IN list unquoted, so it must already be a quoted list of
-        /// sys.objects type codes such as "'FN', 'IF'". Any query error yields an empty array, so a
-        /// failing category is silently skipped.
+        /// sys.objects type codes such as "'FN', 'IF'". A query error is passed on, so Prepare reports
+        /// it rather than the backup leaving the category out.
         /// </summary>
         private DbObject[] GetNameList(string type, string filter, SqlConnection conn)
         {
@@ -127,9 +127,8 @@ namespace DataRecover
             }
             catch (Exception)
             {
-
+                throw;
             }
-            return new DbObject[0];
         }
 
         private DataTable _typedefined;
@@ -168,6 +167,8 @@ namespace DataRecover
             {
                 case "char":
                 case "varchar":
+                case "binary":
+                case "varbinary":
                     if (len == -1)
                         sql += " (MAX)";
                     else
@@ -181,6 +182,7 @@ namespace DataRecover
                         sql += string.Format(" ({0})", len / 2);
                     break;
                 case "numeric":
+                case "decimal":
                     sql += string.Format(" ({0},{1})", prec, scale);
                     break;
                 case "smalldatetime":
@@ -224,12 +226,15 @@ namespace DataRecover
                 case "varchar":
                 case "nchar":
                 case "nvarchar":
+                case "binary":
+                case "varbinary":
                     if (length == -1)
                         sql += " (MAX)";
                     else
                         sql += string.Format(" ({0})", length);
                     break;
                 case "numeric":
+                case "decimal":
                     sql += string.Format(" ({0},{1})", prec, scale);
                     break;
                 case "image":
@@ -297,7 +302,7 @@ namespace DataRecover
                 // Rows are ordered by table, index and key position so each index's columns come
                 // out in key order.
                 var ds = DatabaseHelper.ReadData(
-                    @"SELECT b.name tablename, a.name indexname, d.name colname, c.index_column_id, a.type, a.is_primary_key, a.is_unique, c.is_descending_key [desc]
+                    @"SELECT b.name tablename, a.name indexname, d.name colname, c.index_column_id, a.type, a.is_primary_key, a.is_unique, c.is_descending_key [desc], c.is_included_column incl
                                         FROM sys.indexes a JOIN sys.objects b ON a.object_id = b.object_id
 		                                            JOIN sys.index_columns c ON a.object_id = c.object_id AND a.index_id = c.index_id 
 		                                            JOIN sys.columns d ON a.object_id = d.object_id AND d.column_id = c.column_id
@@ -310,7 +315,8 @@ namespace DataRecover
 
         /// <summary>
         /// One statement per index. The primary key becomes an ALTER TABLE constraint; other
-        /// indexes become CREATE INDEX. Type 1 marks a clustered index.
+        /// indexes become CREATE [UNIQUE] INDEX with their included columns. Type 1 marks a
+        /// clustered index.
         /// </summary>
         public string GenTableIndexScript(string tablename)
         {
@@ -324,7 +330,11 @@ namespace DataRecover
                 var cols = datas.Where(x => x["indexname"].ToString() == indexname).ToArray();
                 // desc and is_primary_key may come back as "1" or "True" depending on how the bit
                 // column converts, so both forms are checked.
-                var fields = string.Join(",", cols.Select(x => (x["desc"].ToString() == "1" || x["desc"].ToString() == bool.TrueString) ? x["colname"].ToString() + " DESC" : x["colname"].ToString()).ToArray());
+                var fields = string.Join(",", cols.Where(x => !(bool)x["incl"]).Select(x => (x["desc"].ToString() == "1" || x["desc"].ToString() == bool.TrueString) ? x["colname"].ToString() + " DESC" : x["colname"].ToString()).ToArray());
+                // Included columns are kept at the leaf level only, not as keys.
+                var include = string.Join(",", cols.Where(x => (bool)x["incl"]).Select(x => x["colname"].ToString()).ToArray());
+                if (include != "") include = " INCLUDE (" + include + ")";
+                string unique = (bool)cols[0]["is_unique"] ? "UNIQUE" : "";
                 string type = "";
                 if (cols[0]["type"].ToString() == "1") type = " CLUSTERED "; 
                 if (cols[0]["is_primary_key"].ToString() == "1" || cols[0]["is_primary_key"].ToString() == bool.TrueString)
@@ -333,7 +343,7 @@ namespace DataRecover
                 }
                 else
                 {
-                    fields = string.Format("CREATE {2} INDEX [{1}] ON [{0}] ({3});", tablename, indexname, type, fields);
+                    fields = string.Format("CREATE {4}{2} INDEX [{1}] ON [{0}] ({3}){5};", tablename, indexname, type, fields, unique, include);
                 }
                 script += "\n" + fields;
             }
@@ -405,11 +415,13 @@ namespace DataRecover
 
         /// <summary>
         /// Stops at the end without moving past it, so once the end is reached repeated calls keep
-        /// returning false until Reset.
+        /// returning false until Reset. The end closes the connection, which the Connection property
+        /// reopens if the device is used again.
         /// </summary>
         public bool MoveNext()
         {
             int i = index + 1;
+            if (i >= List.Count && _conn != null) _conn.Close();
             if (i < 0 || i >= List.Count) return false;
             index = i;
             return true;

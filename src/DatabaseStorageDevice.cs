@@ -136,7 +136,7 @@ namespace DataRecover
             }
             catch (Exception)
             {
-
+                if (_conNoneDb != null) _conNoneDb.Close();
                 return;
             }
 
@@ -159,6 +159,7 @@ namespace DataRecover
 
                 break;
             }
+            _conNoneDb.Close();
         }
 
         private bool CheckDb()
@@ -207,7 +208,8 @@ namespace DataRecover
             string _destTable = table.TableName.Trim(new char[] { '[' });
             string _tableName = string.Format(_format, _destTable.Trim(new char[] { ']' }));
 
-            SqlBulkCopy _bulk = new SqlBulkCopy(Connection);
+            // Identity values are kept as in the source, so rows keep the keys other tables refer to.
+            SqlBulkCopy _bulk = new SqlBulkCopy(Connection, SqlBulkCopyOptions.KeepIdentity, null);
             try
             {
 
@@ -274,7 +276,9 @@ namespace DataRecover
         /// <returns></returns>
         public void Close()
         {
-            // Không xử lý     
+            // Releases the shared connection; the Connection property reopens it if the device is
+            // used again.
+            if (_conn != null) _conn.Close();
         }
 
         #endregion

@@ -29,7 +29,7 @@ namespace DataRecover
 					Directory.CreateDirectory(path);
 				}
 				
-				baseStream = File.Create(Info.FileName);
+				baseStream = File.Create(Path.Combine(path, f));
 			} catch (Exception ex) {
 				return ex.Message;
 			}

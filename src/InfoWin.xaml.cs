@@ -301,7 +301,7 @@ namespace DataRecover
             App.setting.Data2.IntegratedSecurity = cboAuthentication2.SelectedIndex == 0;
             if (cboAuthentication2.SelectedIndex == 1)
             {
-                App.setting.Data2.User = txtUser2.Text;
+                App.setting.Data2.User = txtUser2.Text.Trim();
                 App.setting.Data2.Password = txtPass2.Password;
             }
             else
