@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Data;
 using System.Diagnostics;
 using System.Linq;
@@ -23,7 +22,7 @@ namespace DataRecover
         public Program()
         {
             timer.Interval = TimeSpan.FromMilliseconds(300);
-            timer.Tick += new EventHandler(timer_Tick);
+            timer.Tick += timer_Tick;
         }
 
         private void timer_Tick(object sender, EventArgs e)
@@ -317,7 +316,7 @@ namespace DataRecover
             var backup = this.backup as DatabaseBackupDevice;
 
             // The reader yields tables in batches; null batches are skipped.
-            foreach (DataTable dt in (IEnumerable)backup.GetDataReader(tableName))
+            foreach (DataTable dt in backup.GetDataReader(tableName))
             {
                 if (dt != null)
                     storage.Upload(obj, dt);
@@ -329,7 +328,7 @@ namespace DataRecover
             {
                 case "dmfile":
                 case "dmbc":
-                    foreach (DataRow r in (IEnumerable)backup.GetContentReader(tableName))
+                    foreach (DataRow r in backup.GetContentReader(tableName))
                     {
                         if (r != null)
                         {
