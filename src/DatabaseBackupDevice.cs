@@ -100,35 +100,27 @@ namespace DataRecover
         /// </summary>
         private DbObject[] GetNameList(string type, string filter, SqlConnection conn)
         {
-            try
+            var sql = "";
+            switch (type)
             {
-                var sql = "";
-                switch (type)
-                {
-                    case "TYPE":
-                        sql = "SELECT name FROM sys.types WHERE is_user_defined = 1 ORDER BY name";
-                        break;
-                    case "DATA":
-                        // Listed log and temporary tables are left out of the data copy, though
-                        // their structure is still created under TABLE.
-                        sql = "SELECT name FROM sys.objects WHERE type IN ({0}) AND name NOT IN ('tblDDLEventLog', 'commandhistory', 'history', 'PostErrlog', 'TT133TmCt00Tmp', 'TT133TmCt00Tmp0', 'TT133TmpSoDu', 'TT133TmpSoDu0', 'TT200TmCt00Tmp', 'TT200TmCt00Tmp0', 'TT200TmpSoDu', 'TT200TmpSoDu0') ORDER BY CASE WHEN name IN ('v_dmqs') THEN 0 ELSE 1 END, name";
-                        sql = string.Format(sql, filter);
-                        break;
-                    default:
-                        // v_dmqs is sorted first in each category so it is processed before the
-                        // other objects, which are then taken by name.
-                        sql = "SELECT name FROM sys.objects WHERE type IN ({0}) ORDER BY CASE WHEN name IN ('v_dmqs') THEN 0 ELSE 1 END, name";
-                        sql = string.Format(sql, filter);
-                        break;
-                }
-                var ds = DatabaseHelper.ReadData(sql, conn);
-                var array = ds.Tables[0].Rows.Cast<DataRow>().Select(x => new DbObject  (type, x["name"].ToString())).ToArray();
-                return array;
+                case "TYPE":
+                    sql = "SELECT name FROM sys.types WHERE is_user_defined = 1 ORDER BY name";
+                    break;
+                case "DATA":
+                    // Listed log and temporary tables are left out of the data copy, though
+                    // their structure is still created under TABLE.
+                    sql = "SELECT name FROM sys.objects WHERE type IN ({0}) AND name NOT IN ('tblDDLEventLog', 'commandhistory', 'history', 'PostErrlog', 'TT133TmCt00Tmp', 'TT133TmCt00Tmp0', 'TT133TmpSoDu', 'TT133TmpSoDu0', 'TT200TmCt00Tmp', 'TT200TmCt00Tmp0', 'TT200TmpSoDu', 'TT200TmpSoDu0') ORDER BY CASE WHEN name IN ('v_dmqs') THEN 0 ELSE 1 END, name";
+                    sql = string.Format(sql, filter);
+                    break;
+                default:
+                    // v_dmqs is sorted first in each category so it is processed before the
+                    // other objects, which are then taken by name.
+                    sql = "SELECT name FROM sys.objects WHERE type IN ({0}) ORDER BY CASE WHEN name IN ('v_dmqs') THEN 0 ELSE 1 END, name";
+                    sql = string.Format(sql, filter);
+                    break;
             }
-            catch (Exception)
-            {
-                throw;
-            }
+            var ds = DatabaseHelper.ReadData(sql, conn);
+            return ds.Tables[0].Rows.Cast<DataRow>().Select(x => new DbObject  (type, x["name"].ToString())).ToArray();
         }
 
         private DataTable _typedefined;
@@ -290,8 +282,7 @@ namespace DataRecover
         {
             var defs = DefaultDefined.Rows.Cast<DataRow>().Where(x => x["tablename"].ToString() == tablename).ToArray();
             if (defs == null || defs.Length == 0) return "";
-            string script = string.Join("\n", defs.Select(x => string.Format("ALTER TABLE [{0}] ADD  CONSTRAINT [{1}]  DEFAULT {2} FOR [{3}]", tablename, x["defname"], x["definition"], x["colname"])).ToArray());
-            return script;
+            return string.Join("\n", defs.Select(x => string.Format("ALTER TABLE [{0}] ADD  CONSTRAINT [{1}]  DEFAULT {2} FOR [{3}]", tablename, x["defname"], x["definition"], x["colname"])).ToArray());
         }
         private DataTable _indexdefined;
         private DataTable IndexDefined
