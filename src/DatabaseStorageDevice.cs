@@ -205,14 +205,12 @@ namespace DataRecover
             string _format = "[{0}]";
             // Strips any surrounding brackets and re-adds exactly one pair, so "dmfile" and
             // "[dmfile]" both give [dmfile].
-            string _destTable = table.TableName.Trim(new char[] { '[' });
-            string _tableName = string.Format(_format, _destTable.Trim(new char[] { ']' }));
+            string _destTable = table.TableName.Trim('[');
+            string _tableName = string.Format(_format, _destTable.Trim(']'));
 
             // Identity values are kept as in the source, so rows keep the keys other tables refer to.
-            SqlBulkCopy _bulk = new SqlBulkCopy(Connection, SqlBulkCopyOptions.KeepIdentity, null);
-            try
+            using (SqlBulkCopy _bulk = new SqlBulkCopy(Connection, SqlBulkCopyOptions.KeepIdentity, null))
             {
-
                 // Matches the raw table name, lower-cased. Only these two tables map columns by
                 // name. All others use SqlBulkCopy's default ordinal mapping, so their column
                 // order must match the target.
@@ -230,10 +228,6 @@ namespace DataRecover
                 
                 _bulk.DestinationTableName = _tableName;
                 _bulk.WriteToServer(table);
-            }
-            finally
-            {
-                if (_bulk != null) ((IDisposable)_bulk).Dispose();
             }
         }
 
